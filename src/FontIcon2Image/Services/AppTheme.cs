@@ -1,0 +1,8 @@
+namespace FontIcon2Image.Services;
+
+public enum AppTheme
+{
+    System,
+    Light,
+    Dark
+}
