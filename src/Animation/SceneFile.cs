@@ -174,7 +174,7 @@ public static class SceneFile
                 BorderWidth = Math.Clamp(styleData.BorderWidth, 0, 20),
                 CornerRadius = Math.Clamp(styleData.CornerRadius, 0, 50),
                 Padding = Math.Clamp(styleData.Padding, 0, 40),
-                Fit = Enum.IsDefined(styleData.Fit) ? styleData.Fit : GlyphFit.Stretch,
+                Fit = Enum.IsDefined(styleData.Fit) ? styleData.Fit : GlyphFit.FontSpacing,
             };
             var layer = new SceneLayer(source, style)
             {

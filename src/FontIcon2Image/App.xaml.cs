@@ -13,7 +13,7 @@ public partial class App : Application
 {
     public App()
     {
-        AppLog.Init("FontIcon2Image");
+        AppLog.Init(AppPaths.DataFolder);
         CrashReporter.Start("iconalive", "Icon Alive", "wpf");
         CrashReporter.Ask = CrashDialog.Show;
         // Settings live in the main window, so a crash saves them before asking the

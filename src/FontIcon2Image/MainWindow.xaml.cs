@@ -89,7 +89,7 @@ public partial class MainWindow : Window
         var u = _viewModel.Updates;
         if (u.State != UpdateCheck.Status.Available)
         {
-            await u.CheckAsync(manual: true);
+            await u.CheckAsync(asked: true);
             return;
         }
 

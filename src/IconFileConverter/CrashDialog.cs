@@ -1,8 +1,5 @@
 namespace BravoTra.Diagnostics;
 
-/// <summary>What the dialog should say.</summary>
-public enum CrashPromptMode { Crash, CrashAlreadySent, Pending, SendLogs }
-
 /// <summary>What to say and show. AppName is all the app gives us; the wording is ours.</summary>
 public sealed record CrashPrompt(CrashPromptMode Mode, string AppName, string Preview, bool AutoSend);
 

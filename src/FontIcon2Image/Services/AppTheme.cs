@@ -1,8 +1,0 @@
-namespace FontIcon2Image.Services;
-
-public enum AppTheme
-{
-    System,
-    Light,
-    Dark
-}
