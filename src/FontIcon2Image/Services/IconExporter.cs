@@ -70,7 +70,7 @@ public static class IconExporter
 
     public static string IcoFileName(string name) => SafeName(name) + ".ico";
 
-    private static string SafeName(string name)
+    internal static string SafeName(string name)
     {
         var invalid = Path.GetInvalidFileNameChars();
         var sb = new System.Text.StringBuilder(name.Length);
