@@ -6,17 +6,11 @@ namespace FontIcon2Image.Tests;
 [Collection("Diagnostics")]
 public class DiagnosticsTests
 {
-    private static string FreshLogFolder()
-    {
-        var folder = Path.Combine(Path.GetTempPath(), "iconalive-tests", Guid.NewGuid().ToString("n"));
-        AppLog.Init(folder);
-        return folder;
-    }
+    public DiagnosticsTests() => AppLog.Init(DiagnosticsCollection.LogFolder);
 
     [Fact]
     public void ReportLeavesOutTheProfileFolderUserAndMachine()
     {
-        FreshLogFolder();
         var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         var who = $"{home}/Pictures/cat.png, {Environment.UserName} on {Environment.MachineName}";
         AppLog.Info("Opened " + who);
@@ -42,7 +36,7 @@ public class DiagnosticsTests
     [Fact]
     public void TailReadsEarlierFilesFirstAndTheNewestLast()
     {
-        var logs = Path.Combine(FreshLogFolder(), "Logs");
+        var logs = AppLog.Folder;
         var older = Path.Combine(logs, "log-20200101.txt");
         var newer = Path.Combine(logs, "log-20200102.txt");
         File.WriteAllText(older, "first run\n");

@@ -8,7 +8,11 @@ namespace FontIcon2Image.Tests;
 
 /// <summary>AppLog, CrashReporter and the environment are shared by the whole process.</summary>
 [CollectionDefinition("Diagnostics", DisableParallelization = true)]
-public class DiagnosticsCollection;
+public class DiagnosticsCollection
+{
+    /// <summary>One log folder for the whole run: AppLog keeps writing to the file it picked first.</summary>
+    public static string LogFolder { get; } = Directory.CreateTempSubdirectory().FullName;
+}
 
 /// <summary>Activation and reports, sent to the stand-in for the vendor's servers.</summary>
 [Collection("Diagnostics")]
@@ -23,7 +27,7 @@ public sealed class LicenceAndCrashReportTests : IDisposable
 
     public LicenceAndCrashReportTests()
     {
-        AppLog.Init(Path.Combine(_folder, "data"));
+        AppLog.Init(DiagnosticsCollection.LogFolder);
         var port = FreePort();
         _server = VendorServer.Start(port, Reports);
         Environment.SetEnvironmentVariable("CALVINIX_CRASH_ENDPOINT", $"http://127.0.0.1:{port}/crash/");
