@@ -251,35 +251,26 @@ public sealed partial class AnimationViewModel : ObservableObject
     [RelayCommand]
     private void New()
     {
-        if (MayDiscard())
-        {
-            // A new document holds the defaults and no layers.
-            SceneFile.Apply(new SceneFile.Document(), Scene);
-            SelectedLayer = null;
-            ExportName = "animation";
-            FilePath = null;
-            _kept = Snapshot();
-            Status = "";
-        }
+        // A new document holds the defaults and no layers.
+        SceneFile.Apply(new SceneFile.Document(), Scene);
+        SelectedLayer = null;
+        ExportName = "animation";
+        FilePath = null;
+        _kept = Snapshot();
+        Status = "";
     }
 
     [RelayCommand]
     private void Open()
     {
         var dialog = new OpenFileDialog { Filter = SceneFile.Filter };
-        if (dialog.ShowDialog() == true && MayDiscard())
+        if (dialog.ShowDialog() == true)
         {
             Load(dialog.FileName);
         }
     }
 
-    public void OpenDroppedFile(string path)
-    {
-        if (MayDiscard())
-        {
-            Load(path);
-        }
-    }
+    public void OpenDroppedFile(string path) => Load(path);
 
     private bool Load(string path)
     {
@@ -341,10 +332,6 @@ public sealed partial class AnimationViewModel : ObservableObject
     }
 
     private string Snapshot() => JsonSerializer.Serialize(SceneFile.ToDocument(Scene, ExportName));
-
-    private bool MayDiscard() => Snapshot() == _kept || MessageBox.Show(
-        "This animation has changes that aren't saved. Carry on without them?", "Icon Alive",
-        MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes;
 
     [RelayCommand]
     private async Task Export(CancellationToken cancellationToken)
