@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using BravoTra.Diagnostics;
 using FontIcon2Image.Licensing;
+using FontIcon2Image.Services;
 using Stubs;
 
 namespace FontIcon2Image.Tests;
@@ -61,6 +62,29 @@ public sealed class LicenceAndCrashReportTests : IDisposable
 
         Assert.Equal(new ActivationResult(false, VendorServer.Refusal), result);
         Assert.False(LicenceState.IsLicensed);
+    }
+
+    [Fact]
+    public async Task SavedLicenceUnlocksNothingUntilTheServerSaysYes()
+    {
+        var saved = Path.Combine(AppPaths.DataFolder, "licence.json");
+        Directory.CreateDirectory(AppPaths.DataFolder);
+        File.WriteAllText(saved, """{"Key":"MADE-UP"}""");
+        var licence = Environment.GetEnvironmentVariable("CALVINIX_LICENCE_ENDPOINT");
+
+        LicenceState.Start([]);
+        Assert.False(LicenceState.IsLicensed);
+
+        // Nothing answers: this run stays free, and the key waits for the next start.
+        Environment.SetEnvironmentVariable("CALVINIX_LICENCE_ENDPOINT", $"http://127.0.0.1:{FreePort()}/licence/");
+        await LicenceState.CheckInAsync();
+        Assert.False(LicenceState.IsLicensed);
+        Assert.True(File.Exists(saved));
+
+        Environment.SetEnvironmentVariable("CALVINIX_LICENCE_ENDPOINT", licence);
+        await LicenceState.CheckInAsync();
+        Assert.False(LicenceState.IsLicensed);
+        Assert.False(File.Exists(saved));
     }
 
     [Fact]

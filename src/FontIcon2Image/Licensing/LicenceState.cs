@@ -7,8 +7,9 @@ using FontIcon2Image.Services;
 
 namespace FontIcon2Image.Licensing;
 
-/// <summary>Whether this copy is unlocked. Only the licence server's yes unlocks it. The activation is kept
-/// in a small file so a start needn't wait for the server, and each start checks in to see it still stands.</summary>
+/// <summary>Whether this copy is unlocked. Only the licence server's yes unlocks it. The activated key is kept
+/// in a small file so the person needn't type it again, and each start checks it in: until the server says it
+/// still stands, this run is the free version.</summary>
 public static class LicenceState
 {
     private const string DefaultEndpoint = "https://vendor.example/iconalive/api/licence/";
@@ -24,13 +25,14 @@ public static class LicenceState
 
     private static string SavedFile => Path.Combine(AppPaths.DataFolder, "licence.json");
 
-    public static bool IsLicensed => _key is not null;
+    public static bool IsLicensed { get; private set; }
 
     /// <summary>Fired when <see cref="IsLicensed"/> changes. The awaits here resume where the caller was,
     /// so when the UI asks, the UI hears it.</summary>
     public static event Action? Changed;
 
-    /// <summary>Loads the activation an earlier run saved. Call once at start.</summary>
+    /// <summary>Loads the key an earlier run activated, for <see cref="CheckInAsync"/> to ask about. It unlocks
+    /// nothing by itself: a file is no yes from the server. Call once at start.</summary>
     public static void Start(string[] args)
     {
         try
@@ -71,8 +73,9 @@ public static class LicenceState
         return new(true, "Thank you! Icon Alive is unlocked, and its exports no longer carry a watermark.");
     }
 
-    /// <summary>Asks the server whether the saved activation still stands. A refusal removes it; no answer
-    /// leaves it as it is, so a person offline keeps what they paid for. Never throws: App doesn't wait for it.</summary>
+    /// <summary>Asks the server whether the saved activation still stands, and unlocks this run when it does.
+    /// A refusal removes it; no answer leaves this run in the free version and keeps the key for the next start.
+    /// Never throws: App doesn't wait for it.</summary>
     public static async Task CheckInAsync()
     {
         if (_key is null)
@@ -88,6 +91,8 @@ public static class LicenceState
         if (answer.Ok)
         {
             AppLog.Info("Licence check-in: the activation stands");
+            IsLicensed = true;
+            Changed?.Invoke();
             return;
         }
 
@@ -115,6 +120,7 @@ public static class LicenceState
     private static void Keep(string? key)
     {
         _key = key;
+        IsLicensed = key is not null;
         try
         {
             if (key is null)
