@@ -1,8 +1,11 @@
-// A small stand-in for the vendor's licence and crash-report servers, for trying the program and for the tests.
+// A small stand-in for the vendor's licence and crash-report servers and the site's version file, for trying the
+// program and for the tests.
 //   dotnet run --project stubs/VendorServer -- 5080 [reports folder]
 // serves http://127.0.0.1:5080/ :
 //   /licence/...  (activate, check)  always refuses, with a message: no key unlocks anything here;
-//   /crash/       takes a report as CrashReporter posts it, keeps it as report-<n>.json, answers {"id": n}.
+//   /crash/       takes a report as CrashReporter posts it, keeps it as report-<n>.json, answers {"id": n};
+//   /version.json answers the version.json kept in the reports folder, as the site serves its file, and 404
+//                 while there is none. Whoever tries the program writes it, e.g. {"version": "1.1"}.
 using System.Net;
 using System.Text.Json;
 
@@ -19,7 +22,8 @@ public static class VendorServer
         var folder = args.Length > 1 ? args[1] : Path.Combine(AppContext.BaseDirectory, "reports");
         Start(port, folder);
         Console.WriteLine($"Vendor stand-in on http://127.0.0.1:{port}/ : licence/ refuses every key, " +
-                          $"crash/ keeps reports in {folder}. Ctrl+C stops it.");
+                          $"crash/ keeps reports in {folder}, " +
+                          "version.json serves the one kept there. Ctrl+C stops it.");
         Thread.Sleep(Timeout.Infinite);
     }
 
@@ -28,6 +32,7 @@ public static class VendorServer
     {
         Directory.CreateDirectory(folder);
         var last = Directory.GetFiles(folder, "report-*.json").Length;
+        var versionFile = Path.Combine(folder, "version.json");
         var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();
@@ -43,6 +48,12 @@ public static class VendorServer
                 if (path.StartsWith("/licence/"))
                 {
                     Reply(context, 403, new { ok = false, message = Refusal });
+                }
+                else if (path == "/version.json" && File.Exists(versionFile))
+                {
+                    context.Response.ContentType = "application/json";
+                    context.Response.OutputStream.Write(File.ReadAllBytes(versionFile));
+                    context.Response.Close();
                 }
                 else if (path == "/crash/" && context.Request.HttpMethod == "POST")
                 {

@@ -10,8 +10,12 @@ namespace FontIcon2Image.Services;
 /// while the app stays open.</summary>
 public sealed class UpdateCheck
 {
-    /// <summary>The file the site publishes.</summary>
-    public const string VersionUrl = "https://vendor.example/iconalive/downloads/version.json";
+    /// <summary>The file the site publishes. CALVINIX_VERSION_URL overrides it for testing and never needs
+    /// setting in real use.</summary>
+    public static string VersionUrl =>
+        Environment.GetEnvironmentVariable("CALVINIX_VERSION_URL") is { Length: > 0 } s
+            ? s
+            : "https://vendor.example/iconalive/downloads/version.json";
 
     public const string ProductPage = "https://vendor.example/iconalive/";
 
