@@ -95,7 +95,7 @@ public sealed partial class LayerEffect : ObservableObject
 
     /// <summary>Effects that take a direction from Angle.</summary>
     public bool UsesAngle => Kind is EffectKind.Bump or EffectKind.Wave
-        or EffectKind.Orbit or EffectKind.Move or EffectKind.Wipe;
+        or EffectKind.Orbit or EffectKind.Move or EffectKind.Lob or EffectKind.Wipe;
 
     public bool UsesWindowOrAngle => UsesWindow || UsesAngle;
 
