@@ -299,9 +299,14 @@ namespace BravoTra.Diagnostics
         {
             try
             {
-                var task = Task.Run(() => SendAsync(report));
+                var task = Task.Run(async () =>
+                {
+                    var result = await SendAsync(report).ConfigureAwait(false);
+                    // Here rather than after the wait, so a send that outlasts it isn't sent again at the next start.
+                    if (result.Done && pending is not null) TryDelete(pending);
+                    return result;
+                });
                 if (!task.Wait(TimeSpan.FromSeconds(12))) return false;
-                if (task.Result.Done && pending is not null) TryDelete(pending);
                 return task.Result.Id is not null;
             }
             catch { return false; }
@@ -333,7 +338,7 @@ namespace BravoTra.Diagnostics
                     {
                         // The tail did not fit as asked. Send less of it, once.
                         report.Log = string.Join(Environment.NewLine,
-                            report.Log.Split('\n').TakeLast(50));
+                            report.Log.ReplaceLineEndings("\n").Split('\n').TakeLast(50));
                         continue;
                     }
                     // A bad request is refused for the report itself: resending the same thing will not help.
