@@ -16,9 +16,9 @@ public static class IconExporter
         int written = 0;
         var icoSizes = IcoSizes(sizes);
 
-        // Names shared by more than one source; a glyph among them is told apart by its font.
-        var duplicated = sources.GroupBy(s => s.Name).Where(g => g.Count() > 1).Select(g => g.Key).ToHashSet();
-        string FileName(IconSource source) => source is GlyphIcon { Font: var font } glyph && duplicated.Contains(glyph.Name)
+        // Names that come out as one file name for more than one source; a glyph among them is told apart by its font.
+        var duplicated = sources.GroupBy(s => SafeName(s.Name)).Where(g => g.Count() > 1).Select(g => g.Key).ToHashSet();
+        string FileName(IconSource source) => source is GlyphIcon { Font: var font } glyph && duplicated.Contains(SafeName(glyph.Name))
             ? $"{glyph.Name} ({font.DisplayName})"
             : source.Name;
 
