@@ -147,7 +147,8 @@ public sealed class UpdateCheck
             PageUrl = page;
             Problem = "";
             CheckedAt = DateTime.Now;
-            Set(IsNewer(version, Running) ? Status.Available : Status.Latest);
+            // Turned off while this ran: the person's choice stands over what it found.
+            if (asked || _enabled) Set(IsNewer(version, Running) ? Status.Available : Status.Latest);
         }
         catch (Exception ex) when (ex is HttpRequestException
                                         or TaskCanceledException
@@ -161,7 +162,7 @@ public sealed class UpdateCheck
                 : ex.Message.TrimEnd('.');
             AppLog.Info("Update check failed: " + Problem);
             CheckedAt = DateTime.Now;
-            Set(Status.Unknown);
+            if (asked || _enabled) Set(Status.Unknown);
         }
         finally
         {
