@@ -45,7 +45,7 @@ public sealed partial class LayerEffect : ObservableObject
     [ObservableProperty] public partial bool Reverse { get; set; }
 
     [ObservableProperty] public partial System.Windows.Media.Color Colour2 { get; set; } =
-        System.Windows.Media.Color.FromRgb(0xFF, 0x8C, 0x00);
+        System.Windows.Media.Colors.DarkOrange;
 
     [ObservableProperty] public partial double Angle { get; set; }
 

@@ -33,7 +33,7 @@ public static class IcoEncoder
                 throw new ArgumentException($"Icon images must be square and 1-{MaxSize} pixels.", nameof(images));
             }
 
-            byte[] data = image.PixelWidth >= 256 ? IconRenderer.EncodePng(image) : EncodeDib(image);
+            byte[] data = image.PixelWidth >= MaxSize ? IconRenderer.EncodePng(image) : EncodeDib(image);
             return (size: image.PixelWidth, data);
         }).ToList();
 

@@ -140,7 +140,7 @@ public static class IconRenderer
                 : ReferenceEmSize;
 
             var centre = DesignCentres.GetOrAdd(font, MeasureDesignCentre);
-            ink = new Rect(0, centre - 500, width, ReferenceEmSize);
+            ink = new Rect(0, centre - ReferenceEmSize / 2, width, ReferenceEmSize);
 
             // Where the ink pokes past the metric box, the box grows symmetrically to hold it,
             // so nothing is clipped and the glyph stays centred.
@@ -208,7 +208,7 @@ public static class IconRenderer
 
         if (centres.Count == 0)
         {
-            return 500;
+            return ReferenceEmSize / 2;
         }
 
         centres.Sort();
