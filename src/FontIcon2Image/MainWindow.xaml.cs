@@ -53,14 +53,14 @@ public partial class MainWindow : Window
     {
         var u = _viewModel.Updates;
         var running = $"v{UpdateCheck.Running}";
-        var orange = "AccentFillColorDefaultBrush";
+        var accent = "AccentFillColorDefaultBrush";
         var grey = "TextFillColorTertiaryBrush";
         var ok = "SystemFillColorSuccessBrush";
         var checkedNote = u.CheckedAt is { } t ? $" Checked at {t:HH:mm}." : string.Empty;
 
         var (text, dot, tip) = u.State switch
         {
-            UpdateCheck.Status.Available => ($"Update available - v{u.Newest}", orange,
+            UpdateCheck.Status.Available => ($"Update available - v{u.Newest}", accent,
                 $"Icon Alive v{u.Newest} is out; this is {running}. Click to open the download page. " +
                 "Installing it keeps your settings, animations and product key."),
             UpdateCheck.Status.Latest => (running + " - up to date", ok,

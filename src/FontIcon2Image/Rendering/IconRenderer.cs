@@ -144,11 +144,11 @@ public static class IconRenderer
 
             // Where the ink pokes past the metric box, the box grows symmetrically to hold it,
             // so nothing is clipped and the glyph stays centred.
-            var ci = geometry.Bounds;
-            var deficit = Math.Max(0, Math.Max(ink.Left - ci.Left, ci.Right - ink.Right));
+            var bounds = geometry.Bounds;
+            var overWidth = Math.Max(0, Math.Max(ink.Left - bounds.Left, bounds.Right - ink.Right));
 
-            var clip = Math.Max(0, Math.Max(ink.Top - ci.Top, ci.Bottom - ink.Bottom));
-            ink.Inflate(deficit, clip);
+            var overHeight = Math.Max(0, Math.Max(ink.Top - bounds.Top, bounds.Bottom - ink.Bottom));
+            ink.Inflate(overWidth, overHeight);
         }
 
         if (ink.Width <= 0 || ink.Height <= 0)
@@ -199,10 +199,10 @@ public static class IconRenderer
 
         for (var index = 0; index < glyphs.Count; index += step)
         {
-            var trim = Layout(font, glyphs[index]).BuildGeometry(new Point(0, 0)).Bounds;
-            if (!trim.IsEmpty && trim.Height > 0)
+            var bounds = Layout(font, glyphs[index]).BuildGeometry(new Point(0, 0)).Bounds;
+            if (!bounds.IsEmpty && bounds.Height > 0)
             {
-                centres.Add(trim.Top + trim.Height / 2);
+                centres.Add(bounds.Top + bounds.Height / 2);
             }
         }
 
