@@ -70,7 +70,7 @@ public static class SceneFile
         // whether it is one that came with the app.
         Text = layer.Source is TextIcon text ? text.Text : null,
         TextFont = layer.Source is TextIcon textIcon ? textIcon.Font.Name : null,
-        TextFontIncluded = layer.Source is not TextIcon || ((TextIcon)layer.Source).Font.Bundled,
+        TextFontIncluded = layer.Source is not TextIcon included || included.Font.Bundled,
         Bold = layer.Source is TextIcon bold && bold.Bold,
         Italic = layer.Source is TextIcon italic && italic.Italic,
         OutlineColour = layer.Source is TextIcon outlined ? outlined.OutlineColour.ToString() : null,
